@@ -26,9 +26,10 @@ namespace SelnoLor
             // the one compared.
             foreach (X509Extension ext in cert.Extensions)
             {
-                switch (ext.Oid.FriendlyName)
+                // Picked by OID value: the friendly name is empty on Mono and translated on Windows.
+                switch (ext.Oid.Value)
                 {
-                    case "Authority Key Identifier":
+                    case "2.5.29.35":
                         exts = ext.RawData;
                         break;
                 }
@@ -490,9 +491,7 @@ namespace SelnoLor
                     success = RunCommand(strCommand, ref output, "Key Verification", ref responselog);
                     if (success)
                     {
-                        // On NGA, success is reported as soon as the device answers with data,
-                        // even if parseKeyVerification then fails. The parse result only affects
-                        // the outputs and the logs.
+                        // On NGA, success needs a reply that parseKeyVerification accepts.
                         res = RETURN_CODE.DEVICE_SUCCESS;
                         outputstring = Common.getHexStringFromBytes(output);
                         outputlog += outputstring + "\r\n";
@@ -512,6 +511,7 @@ namespace SelnoLor
                             outputstring = Common.getHexStringFromBytes(output);
                             responselog = "NGA - Device keys verification failed:\r\n";
                             responselog += outputstring + "\r\n";
+                            res = RETURN_CODE.XML_PARSER_ERROR;
                         }
                     }
 

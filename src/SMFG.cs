@@ -37,7 +37,7 @@ namespace SelnoLor
                 byte[] PassthroughResponse = new byte[1];
                 byte[] bSend2 = new byte[1];
 
-                RKI rki = new RKI();
+                RKIUtility.RKI rki = new RKIUtility.RKI();
                 string strTemp = "";
 
                 // The 76-32 request carries no data fields, so an empty field array is passed.
@@ -617,7 +617,7 @@ namespace SelnoLor
             if (protocol != DEVICE_PROTOCOL_Types.VP3300_USB_HID)
             {
 
-                RKI rki = new RKI();
+                RKIUtility.RKI rki = new RKIUtility.RKI();
                 string _data = "3072020101316D30";
                 rt = GetDeviceNonce(serialnum, ref _GetDeviceNonceResponseData);
                 if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
@@ -853,7 +853,7 @@ namespace SelnoLor
             if (protocol != DEVICE_PROTOCOL_Types.VP3300_USB_HID)
             {
 
-                RKI rki = new RKI();
+                RKIUtility.RKI rki = new RKIUtility.RKI();
                 string _data = "3072020101316D30";
 
                 rt = GetDeviceNonce(serialnum, ref _GetDeviceNonceResponseData);
@@ -1098,7 +1098,7 @@ namespace SelnoLor
             }
             else if (protocol == DEVICE_PROTOCOL_Types.DYNAMAX_USB_HID)
             {
-                RKI rki = new RKI();
+                RKIUtility.RKI rki = new RKIUtility.RKI();
 
 
                 DateTime nowStart = DateTime.UtcNow;
@@ -1167,9 +1167,7 @@ namespace SelnoLor
                     if ((_responsesData.Length == 3 || _responsesData.Length == 6 || _responsesData.Length == 7) && _responsesData[0] == 0x15)
                         rt = (RETURN_CODE)((_responsesData[1] << 8) + _responsesData[2]);
                     strResponse = "Command Response: " + strResponse;
-                    // The error text begins with a literal quote and plus sign, as written in the
-                    // string.
-                    strResponse += "\r\n\" + SMFG Load Certificate Failed Error Code: 0x" + string.Format("{0:X}", (ushort)rt) + ": " + errorCode.getErrorString(rt) + "\r\n";
+                    strResponse += "\r\nSMFG Load Certificate Failed Error Code: 0x" + string.Format("{0:X}", (ushort)rt) + ": " + errorCode.getErrorString(rt) + "\r\n";
 
                     return rt;
                 }
@@ -1218,7 +1216,7 @@ namespace SelnoLor
             }
             else if (protocol == DEVICE_PROTOCOL_Types.DYNAMAX_USB_HID)
             {
-                RKI rki = new RKI();
+                RKIUtility.RKI rki = new RKIUtility.RKI();
 
 
                 // cData, rki and rb are not used; the frame is the fixed string below.
@@ -1273,7 +1271,7 @@ namespace SelnoLor
             }
             else if (protocol == DEVICE_PROTOCOL_Types.DYNAMAX_USB_HID)
             {
-                RKI rki = new RKI();
+                RKIUtility.RKI rki = new RKIUtility.RKI();
 
 
                 string[] cData = { "0D" };

@@ -130,8 +130,8 @@ namespace SelnoLor
         }
 
         /// <summary>
-        /// Returns after the first byte, so only arrayHex[0] is filled; an empty array returns
-        /// false.
+        /// Appends the two hex digits of each byte to arrayHex at the same index; false when
+        /// arrayHex is too short.
         /// </summary>
         public bool ArrayByteToArrayHex(byte[] arrayByte, ref string[] arrayHex)
         {
@@ -143,8 +143,8 @@ namespace SelnoLor
                 {
                     int byteToHex = int.Parse(arrayByte[index].ToString());
                     arrayHex[index] += byteToHex.ToString("x2");
-                    return true;
                 }
+                return true;
             }
             catch (Exception )
             {

@@ -17,9 +17,8 @@ namespace SelnoLor
             string YY = utcdate.Year.ToString();
             string YLen = "";
 
-            // Splits the year at the century: 2024 gives "24"; Int16 parsing drops a leading zero,
-            // so 2005 gives "5" and the stamp loses a digit.
-            YLen = (Int16.Parse(Year.Substring(2, Year.Length - 2))).ToString();
+            // Splits the year at the century: 2024 gives "24", 2005 gives "05".
+            YLen = (Int16.Parse(Year.Substring(2, Year.Length - 2))).ToString("D2");
             YY = (Int16.Parse(Year.Substring(0, Year.Length - 2))).ToString();
             string MM = (Int16.Parse(utcdate.Month.ToString())).ToString();
             string DD = (Int16.Parse(utcdate.Day.ToString())).ToString();
