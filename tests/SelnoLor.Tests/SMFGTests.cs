@@ -13,8 +13,6 @@ namespace SelnoLor.Tests
         const string Nonce = "1122334455667788";
         string data = "", sign = "", response = "";
 
-        static string Window(Func<DateTime, string> stamp) => stamp(DateTime.UtcNow) + stamp(DateTime.UtcNow.AddDays(30));
-
         [Fact]
         public void GetDeviceCertBothReaders()
         {

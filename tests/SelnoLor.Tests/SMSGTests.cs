@@ -87,7 +87,7 @@ namespace SelnoLor.Tests
         {
             Play(AudioJack, Ack);
             Assert.Equal(RETURN_CODE.DEVICE_SUCCESS, SMSG.SMSG_SendCommandTimestamp(B("93"), B("06"), "AABB", ref data, ref sign, ref response));
-            string window = Utility.getStringTimeStamp(DateTime.UtcNow) + Utility.getStringTimeStamp(DateTime.UtcNow.AddDays(30));
+            string window = Window(Utility.getStringTimeStamp);
             Assert.Equal("9306" + window + "AABB", data);
             Signing.AssertSigned(data, sign);
             Assert.Equal("9306" + "000C" + window + "0002AABB" + "0100" + sign, Sent(0));

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Security.Cryptography;
 using IDTechSDK;
@@ -24,6 +25,11 @@ namespace SelnoLor.Tests
         }
 
         public static string Sent(int index) => H(StandInReader.Sent[index]);
+
+        /// <summary>
+        /// The signed 30-day window: the stamps of now and of 30 days on.
+        /// </summary>
+        public static string Window(Func<DateTime, string> stamp) => stamp(DateTime.UtcNow) + stamp(DateTime.UtcNow.AddDays(30));
     }
 
     /// <summary>
