@@ -191,6 +191,8 @@ namespace SelnoLor
                 {
                     if (((output.Length == 3) || (output.Length == 6) || (output.Length == 7)) && (output[0] == 0x15))
                         Return = (RETURN_CODE)((output[1] << 8) + output[2]);
+                    else if (Return == RETURN_CODE.DEVICE_SUCCESS)
+                        Return = RETURN_CODE.XML_UNKNOWN_ERROR;
                     responselog = ("Key request failed.   \r\n");
                     responselog += "Error: 0x" + string.Format("{0:X}", (ushort)Return) + ": " + errorCode.getErrorString(Return) + "\r\n";
                 }
@@ -287,6 +289,8 @@ namespace SelnoLor
                 {
                     if (((output.Length == 3) || (output.Length == 6) || (output.Length == 7)) && (output[0] == 0x15))
                         Return = (RETURN_CODE)((output[1] << 8) + output[2]);
+                    else if (Return == RETURN_CODE.DEVICE_SUCCESS)
+                        Return = RETURN_CODE.XML_UNKNOWN_ERROR;
                     responselog = ("Key request failed.   \r\n");
                     responselog += "Error: 0x" + string.Format("{0:X}", (ushort)Return) + ": " + errorCode.getErrorString(Return) + "\r\n";
                 }

@@ -298,8 +298,10 @@ namespace SelnoLor
 
 
 
-                // Only an empty signature stops the send here. The return code from pki_SecureMFG
-                // is overwritten by the device send below.
+                // A signing failure is returned with its code; then an empty signature stops the
+                // send.
+                if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                    return rt;
                 if (string.IsNullOrEmpty(signdata))
                 {
                     strResponse = "No signature found.";
@@ -425,8 +427,8 @@ namespace SelnoLor
 
 
 
-                // The status from signing is not checked. Only an empty signature aborts, and a
-                // non-empty error text from the service would still be sent.
+                if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                    return rt;
                 if (string.IsNullOrEmpty(signdata))
                 {
                     strResponse = "No signature found.";
@@ -551,6 +553,8 @@ namespace SelnoLor
 
 
 
+                if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                    return rt;
                 if (string.IsNullOrEmpty(signdata))
                 {
                     strResponse = "No signature found.";
@@ -1381,8 +1385,8 @@ namespace SelnoLor
                     }
 
 
-                    // Assigned even when the reply was an error, so callers that check only for an
-                    // empty signature will still get text.
+                    // Assigned even when the reply was an error; callers check the returned code
+                    // before they take it as a signature.
                     _signdata = signature;
 
                     

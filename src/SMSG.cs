@@ -254,8 +254,9 @@ namespace SelnoLor
             byte[] command_Build = Common.getByteArray(dataTosign);
 
             rt = SMSG.pki_SecureMSG(command_Build, ref signdata);
-            // The result code from signing is ignored and only an empty signature stops the send;
-            // an error text from the service is non-empty and gets through this test.
+            // A signing failure is returned with its code; then an empty signature stops the send.
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                return rt;
             if (string.IsNullOrEmpty(signdata))
             {
                 strResponse = "No signature found.";
@@ -343,6 +344,8 @@ namespace SelnoLor
             byte[] command_Build = Common.getByteArray(dataTosign);
 
             rt = SMSG.pki_SecureMSG(command_Build, ref signdata);
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                return rt;
             if (string.IsNullOrEmpty(signdata))
             {
                 strResponse = "No signature found.";
@@ -431,8 +434,8 @@ namespace SelnoLor
             }          
             catch (Exception ex)
             {
-                // On exception response holds "Error: " and the message, which callers that only
-                // test for empty text will take as a signature.
+                // On exception response holds "Error: " and the message; callers check the
+                // returned code before they take it as a signature.
                 response = "Error: " + ex.Message.ToString();
                 rt = RETURN_CODE.RETURN_CODE_FAIL_DEVICE_NO_RESPONSE;
             }

@@ -83,9 +83,10 @@ namespace SelnoLor
                 rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("90")[0], Common.getByteArray("02")[0], inf, ref response, timeout, false);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
-                    // A reply starting 0x06 is treated as the success payload; only the short 3, 6
-                    // or 7 byte forms starting 0x15 carry a status code in bytes 1-2.
-                    if (response[0] == 0x06 && response.Length >= 2) //4 + 2 
+                    // A reply starting 0x06 with the ten bytes up to the CSK length is the success
+                    // payload; only the short 3, 6 or 7 byte forms starting 0x15 carry a status
+                    // code in bytes 1-2.
+                    if (response[0] == 0x06 && response.Length >= 10)
                     {
                         // Certificate reply layout: bytes 6-7 give the certificate length
                         // (little-endian), the certificate starts at byte 8, then a two-byte

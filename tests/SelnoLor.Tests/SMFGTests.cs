@@ -107,7 +107,7 @@ namespace SelnoLor.Tests
 
             Play(VP3300, Nonce);
             Signing.Service.Users = new[] { "nobody" };
-            Assert.Equal(RETURN_CODE.RETURN_CODE_ERR_INVALID_PARAMETER, SMFG.SetUTCNonce("SN1", "AABB", ref data, ref sign, ref response));
+            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_FAILED, SMFG.SetUTCNonce("SN1", "AABB", ref data, ref sign, ref response));
             Assert.Single(StandInReader.Sent);
         }
 

@@ -75,7 +75,7 @@ namespace SelnoLor.Tests
             Assert.Equal(RETURN_CODE.RETURN_CODE_FAIL_DEVICE_NO_RESPONSE, SMSG.SetWhiteListNonce("3132", "", ref data, ref sign, ref response));
             Play(AudioJack, "0304");
             Signing.Service.Users = new[] { "nobody" };
-            Assert.Equal(RETURN_CODE.RETURN_CODE_ERROR, SMSG.SetWhiteListNonce("3132", "", ref data, ref sign, ref response));
+            Assert.Equal(RETURN_CODE.RETURN_CODE_FAIL_DEVICE_NO_RESPONSE, SMSG.SetWhiteListNonce("3132", "", ref data, ref sign, ref response));
             Assert.Single(StandInReader.Sent);
             Play(DEVICE_PROTOCOL_Types.DYNAMAX_USB_HID, "0304");
             Assert.Equal(RETURN_CODE.RETURN_CODE_DO_NOTHING, SMSG.SMSG_SendCommandNonce(B("93"), B("05"), "3132", "", ref data, ref sign, ref response));
@@ -91,6 +91,11 @@ namespace SelnoLor.Tests
             Assert.Equal("9306" + window + "AABB", data);
             Signing.AssertSigned(data, sign);
             Assert.Equal("9306" + "000C" + window + "0002AABB" + "0100" + sign, Sent(0));
+
+            Play(AudioJack, Ack);
+            Signing.Service.Users = new[] { "nobody" };
+            Assert.Equal(RETURN_CODE.RETURN_CODE_FAIL_DEVICE_NO_RESPONSE, SMSG.SMSG_SendCommandTimestamp(B("93"), B("06"), "AABB", ref data, ref sign, ref response));
+            Assert.Empty(StandInReader.Sent);
         }
     }
 }

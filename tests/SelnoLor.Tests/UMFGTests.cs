@@ -43,11 +43,12 @@ namespace SelnoLor.Tests
         public void ActivateDeviceSecurityBothReaders()
         {
             byte[] csk = null;
-            Play(P2, "060000000000" + "0200AABB" + "0300112233", "15010A");
+            Play(P2, "060000000000" + "0200AABB" + "0300112233", "15010A", "060000000000");
             Assert.Equal(RETURN_CODE.NO_ERROR, UMFG.ActivateDeviceSecurity(ref csk));
             Assert.Equal("900200", Sent(0));
             Assert.Equal("112233", H(csk));
             Assert.Equal((RETURN_CODE)0x010A, UMFG.ActivateDeviceSecurity(ref csk));
+            Assert.Equal(RETURN_CODE.CMD_RESPONSE_ERR, UMFG.ActivateDeviceSecurity(ref csk));
 
             Play(WinSCard, "060000000000" + "3082CAFE");
             Assert.Equal(RETURN_CODE.NO_ERROR, UMFG.ActivateDeviceSecurity(ref csk));
