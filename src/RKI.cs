@@ -327,7 +327,7 @@ namespace SelnoLor
         /// Send Set Key.
         /// </summary>
         /// <returns></returns>
-        public static RETURN_CODE RKI_SetKeys(string rkmsKN, string rkmsAP, string rkmsKB, string rkmsKA, string rmksNonce, string rkmsSC, ref string commandstring, ref string responselog)
+        public static RETURN_CODE RKI_SetKeys(string rkmsKN, string rkmsAP, string rkmsKB, string rkmsKA, string rkmsNonce, string rkmsSC, ref string commandstring, ref string responselog)
         {
             byte[] output = new byte[1];
             byte[] command = new byte[1];
@@ -345,7 +345,7 @@ namespace SelnoLor
             responselog = "";
             if (protocol == DEVICE_PROTOCOL_Types.PROTOCOL_IDGENERATION)
             {
-                success = rki.cmdStringSetKeyIDG(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rmksNonce, rkmsSC, ref commandstring, ref responselog);
+                success = rki.cmdStringSetKeyIDG(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rkmsNonce, rkmsSC, ref commandstring, ref responselog);
                 if (success)
                 {
                     command = Common.getByteArray(commandstring);
@@ -365,7 +365,7 @@ namespace SelnoLor
             }
             else
             {
-                success = rki.cmdStringSetKey(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rmksNonce, rkmsSC, ref commandstring);
+                success = rki.cmdStringSetKey(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rkmsNonce, rkmsSC, ref commandstring);
                 if (!success)
                 {
                     responselog = "Command error Set Keys";
@@ -398,7 +398,7 @@ namespace SelnoLor
         /// Send Key Verification.
         /// </summary>
         /// <returns></returns>
-        public static RETURN_CODE RKI_KeyVerification(string rmksNonce, ref string pedkKV, ref string pedkKA, ref string pedknonce, ref string responselog, ref string outputlog)
+        public static RETURN_CODE RKI_KeyVerification(string rkmsNonce, ref string pedkKV, ref string pedkKA, ref string pedknonce, ref string responselog, ref string outputlog)
         {
             byte[] output = new byte[1];
             byte[] command = new byte[1];
@@ -418,7 +418,7 @@ namespace SelnoLor
             responselog = "";
             if (protocol == DEVICE_PROTOCOL_Types.PROTOCOL_IDGENERATION)
             {
-                success = rki.cmdStringKeyVerificationIDG(rmksNonce, ref strCommand, ref responselog);
+                success = rki.cmdStringKeyVerificationIDG(rkmsNonce, ref strCommand, ref responselog);
                 if (!success)
                 {
                     return RETURN_CODE.XML_PARSER_ERROR;
@@ -482,7 +482,7 @@ namespace SelnoLor
             }
             else
             {
-                success = rki.cmdStringKeyVerification(rmksNonce, ref strCommand);
+                success = rki.cmdStringKeyVerification(rkmsNonce, ref strCommand);
                 if (!success)
                 {
                     responselog = "NGA - Device keys verification failed. \r\n";
@@ -687,7 +687,7 @@ namespace SelnoLor
         /// Create the Set Key command string.
         /// </summary>
         /// <returns></returns>
-        public static RETURN_CODE Create_SetKeysCommandString(string deviceProtocol, string rkmsKN, string rkmsAP, string rkmsKB, string rkmsKA, string rmksNonce, string rkmsSC, ref string strCommand, ref string responselog)
+        public static RETURN_CODE Create_SetKeysCommandString(string deviceProtocol, string rkmsKN, string rkmsAP, string rkmsKB, string rkmsKA, string rkmsNonce, string rkmsSC, ref string strCommand, ref string responselog)
         {
             if ((deviceProtocol == "IDG") || (deviceProtocol == "NGA"))
             {
@@ -711,7 +711,7 @@ namespace SelnoLor
             responselog = "";
             if (deviceProtocol == "IDG")
             {
-                success = rki.cmdStringSetKeyIDG(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rmksNonce, rkmsSC, ref strCommand, ref responselog);
+                success = rki.cmdStringSetKeyIDG(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rkmsNonce, rkmsSC, ref strCommand, ref responselog);
                 if (success)
                 {
                     return RETURN_CODE.DEVICE_SUCCESS;
@@ -720,7 +720,7 @@ namespace SelnoLor
             }
             else if (deviceProtocol == "NGA")
             {
-                success = rki.cmdStringSetKey(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rmksNonce, rkmsSC, ref strCommand);
+                success = rki.cmdStringSetKey(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rkmsNonce, rkmsSC, ref strCommand);
                 if (success)
                 {
                     return RETURN_CODE.DEVICE_SUCCESS;
@@ -740,7 +740,7 @@ namespace SelnoLor
         /// Create the Key Verification command string.
         /// </summary>
         /// <returns></returns>
-        public static RETURN_CODE Create_KeyVerificationCommandString(string deviceProtocol, string rmksNonce, ref string strCommand)
+        public static RETURN_CODE Create_KeyVerificationCommandString(string deviceProtocol, string rkmsNonce, ref string strCommand)
         {
             if ((deviceProtocol == "IDG") || (deviceProtocol == "NGA"))
             {
@@ -757,7 +757,7 @@ namespace SelnoLor
             if (deviceProtocol == "IDG")
             {
                 // The builder's log output is discarded here.
-                success = rki.cmdStringKeyVerificationIDG(rmksNonce, ref strCommand, ref outputlog);
+                success = rki.cmdStringKeyVerificationIDG(rkmsNonce, ref strCommand, ref outputlog);
                 if (success)
                 {
                     return RETURN_CODE.DEVICE_SUCCESS;
@@ -766,7 +766,7 @@ namespace SelnoLor
             }
             else
             {
-                success = rki.cmdStringKeyVerification(rmksNonce, ref strCommand);
+                success = rki.cmdStringKeyVerification(rkmsNonce, ref strCommand);
                 if (success)
                 {
                     return RETURN_CODE.DEVICE_SUCCESS;

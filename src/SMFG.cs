@@ -224,13 +224,13 @@ namespace SelnoLor
             if (protocol != DEVICE_PROTOCOL_Types.VP3300_USB_HID)
             {
 
-                byte[] serialnumnber = new byte[1];
+                byte[] serialnumber = new byte[1];
 
                 string serialnum = Common.hexStringToString(_serialnum);
 
-                serialnumnber = Common.getByteArray(serialnum);
+                serialnumber = Common.getByteArray(serialnum);
 
-                rt = IDT_Device.sharedController.device_getNonce(serialnumnber, ref devicenonce);
+                rt = IDT_Device.sharedController.device_getNonce(serialnumber, ref devicenonce);
 
 
             }
@@ -703,11 +703,11 @@ namespace SelnoLor
             else
             {
 
-                byte[] Vnumger = { (byte)0x91 };
+                byte[] commandbyte = { 0x91 };
 
-                byte[] Cnumger = { (byte)0x00 };
+                byte[] subcommandbyte = { 0x00 };
 
-                rt = SMFG_SendCommandNonce(Vnumger, Cnumger, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
+                rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
 
             }
 
@@ -730,13 +730,13 @@ namespace SelnoLor
             {
 
 
-                byte[] Vnumger = { (byte)0x91 };
+                byte[] commandbyte = { 0x91 };
 
-                byte[] Cnumger = { (byte)0x01 };
+                byte[] subcommandbyte = { 0x01 };
 
 
 
-                rt = SMFG_SendCommandNonce(Vnumger, Cnumger, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
+                rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
 
 
             }
@@ -762,14 +762,14 @@ namespace SelnoLor
             else
             {
 
-                byte[] Vnumger = { (byte)0x91 };
+                byte[] commandbyte = { 0x91 };
 
-                byte[] Cnumger = { (byte)0x02 };
-
-
+                byte[] subcommandbyte = { 0x02 };
 
 
-                rt = SMFG_SendCommandNonce(Vnumger, Cnumger, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
+
+
+                rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
 
 
             }
@@ -795,13 +795,13 @@ namespace SelnoLor
             {
 
 
-                byte[] Vnumger = { (byte)0x91 };
+                byte[] commandbyte = { 0x91 };
 
-                byte[] Cnumger = { (byte)0x03 };
+                byte[] subcommandbyte = { 0x03 };
 
 
 
-                rt = SMFG_SendCommandNonce(Vnumger, Cnumger, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
+                rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
 
 
             }
@@ -827,13 +827,13 @@ namespace SelnoLor
             {
 
 
-                byte[] Vnumger = { (byte)0x91 };
+                byte[] commandbyte = { 0x91 };
 
-                byte[] Cnumger = { (byte)0x04 };
+                byte[] subcommandbyte = { 0x04 };
 
 
 
-                rt = SMFG_SendCommandNonce(Vnumger, Cnumger, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
+                rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
 
 
             }
@@ -935,13 +935,13 @@ namespace SelnoLor
             else
             {
 
-                byte[] Vnumger = { (byte)0x91 };
+                byte[] commandbyte = { 0x91 };
 
-                byte[] Cnumger = { (byte)0x09 };
+                byte[] subcommandbyte = { 0x09 };
 
 
 
-                rt = SMFG_SendCommandNonce(Vnumger, Cnumger, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
+                rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
 
             }
 
@@ -968,13 +968,13 @@ namespace SelnoLor
             {
 
 
-                byte[] Vnumger = { (byte)0x91 };
+                byte[] commandbyte = { 0x91 };
 
-                byte[] Cnumger = { (byte)0x12 };
+                byte[] subcommandbyte = { 0x12 };
 
 
 
-                rt = SMFG_SendCommandNonce(Vnumger, Cnumger, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
+                rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
 
 
             }
@@ -1001,13 +1001,13 @@ namespace SelnoLor
             {
 
 
-                byte[] Vnumger = { (byte)0x91 };
+                byte[] commandbyte = { 0x91 };
 
-                byte[] Cnumger = { (byte)0x13 };
+                byte[] subcommandbyte = { 0x13 };
 
 
 
-                rt = SMFG_SendCommandNonce(Vnumger, Cnumger, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
+                rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
 
 
             }
@@ -1031,13 +1031,13 @@ namespace SelnoLor
             else
             {
 
-                byte[] Vnumger = { (byte)0x91 };
+                byte[] commandbyte = { 0x91 };
 
-                byte[] Cnumger = { (byte)0x14 };
+                byte[] subcommandbyte = { 0x14 };
 
 
 
-                rt = SMFG_SendCommandNonce(Vnumger, Cnumger, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
+                rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
 
 
             }
@@ -1063,13 +1063,13 @@ namespace SelnoLor
             {
 
 
-                byte[] Vnumger = { (byte)0x91 };
+                byte[] commandbyte = { 0x91 };
 
-                byte[] Cnumger = { (byte)0x15 };
+                byte[] subcommandbyte = { 0x15 };
 
 
 
-                rt = SMFG_SendCommandTimestamp(Vnumger, Cnumger, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
+                rt = SMFG_SendCommandTimestamp(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
 
 
             }
@@ -1091,13 +1091,13 @@ namespace SelnoLor
             if (protocol == DEVICE_PROTOCOL_Types.VP3300_USB_HID)
             {
 
-                byte[] Vnumger = { (byte)0x91 };
+                byte[] commandbyte = { 0x91 };
 
-                byte[] Cnumger = { (byte)0x16 };
+                byte[] subcommandbyte = { 0x16 };
 
 
 
-                rt = SMFG_SendCommandTimestamp(Vnumger, Cnumger, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
+                rt = SMFG_SendCommandTimestamp(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
 
             }
             else if (protocol == DEVICE_PROTOCOL_Types.DYNAMAX_USB_HID)

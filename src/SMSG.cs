@@ -391,7 +391,7 @@ namespace SelnoLor
         {
             RETURN_CODE rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
-            string timeStamp;
+            string userName;
 
             try
             {
@@ -404,7 +404,7 @@ namespace SelnoLor
                 else
                 {                    
                     string hexstr = Common.getHexStringFromBytes(commandData);
-                    timeStamp = System.Environment.UserDomainName + "\\" + System.Environment.UserName;
+                    userName = System.Environment.UserDomainName + "\\" + System.Environment.UserName;
 
                     CertService certService = new CertService();
                     SecuredWebServiceHeader sWSH = new SecuredWebServiceHeader();
@@ -412,8 +412,8 @@ namespace SelnoLor
                     sWSH.Username = System.Environment.UserDomainName + "\\" + System.Environment.UserName;
                     sWSH.Password = "";
                     sWSH.DeviceSerialNumber = "0";
-                    sWSH.AuthenticatedToken = timeStamp;
-                    sWSH.EchoMsg = timeStamp;
+                    sWSH.AuthenticatedToken = userName;
+                    sWSH.EchoMsg = userName;
                     sWSH.DataContent = hexstr.ToUpper();
                     
                     // The header has to be set on the proxy before the call so it goes out with

@@ -287,42 +287,36 @@ namespace SelnoLor
         {            
             DateTime dateTime = DateTime.UtcNow;
             string localYearString = dateTime.Year.ToString();
-            string hex1 = Int16.Parse(dateTime.Hour.ToString()).ToString("X2");
-            string hex2 = Int16.Parse(dateTime.Minute.ToString()).ToString("X2");
-            string hex3 = dateTime.Year.ToString();
-            string hex4 = "";
+            string hexHour = dateTime.Hour.ToString("X2");
+            string hexMinute = dateTime.Minute.ToString("X2");
             // Splits the four-digit year into century and year in century, each a separate byte.
-            hex4 = Int16.Parse(localYearString.Substring(2, localYearString.Length - 2)).ToString("X2");
-            hex3 = Int16.Parse(localYearString.Substring(0, localYearString.Length - 2)).ToString("X2");
-            string hex5 = Int16.Parse(dateTime.Month.ToString()).ToString("X2");
-            string hex6 = Int16.Parse(dateTime.Day.ToString()).ToString("X2");
-            string a = hex1 + hex2 + hex3 + hex4 + hex5 + hex6;
+            string hexYear = Int16.Parse(localYearString.Substring(2, localYearString.Length - 2)).ToString("X2");
+            string hexCentury = Int16.Parse(localYearString.Substring(0, localYearString.Length - 2)).ToString("X2");
+            string hexMonth = dateTime.Month.ToString("X2");
+            string hexDay = dateTime.Day.ToString("X2");
+            string timestamp = hexHour + hexMinute + hexCentury + hexYear + hexMonth + hexDay;
             
 
-            return a;
+            return timestamp;
         }
 
 
         /// <summary>
-        /// UTC year in century, month, day, hour, minute and second, each as two hex digits; the
-        /// century is worked out but left out of the result.
+        /// UTC year in century, month, day, hour, minute and second, each as two hex digits.
         /// </summary>
         public static string getSMFG_TimeStamp1()
         {
             DateTime dateTime = DateTime.UtcNow;
             string localYearString = dateTime.Year.ToString();
-            string hex3 = dateTime.Year.ToString();
-            string hex4 = "";
-            hex4 = Int16.Parse(localYearString.Substring(2, localYearString.Length - 2)).ToString("X2");
-            hex3 = Int16.Parse(localYearString.Substring(0, localYearString.Length - 2)).ToString("X2");
+            string hexYear = Int16.Parse(localYearString.Substring(2, localYearString.Length - 2)).ToString("X2");
 
-            string hex5 = Int16.Parse(dateTime.Month.ToString()).ToString("X2");
-            string hex6 = Int16.Parse(dateTime.Day.ToString()).ToString("X2");
-            string hex7 = Int16.Parse(dateTime.Hour.ToString()).ToString("X2");
-            string hex8 = Int16.Parse(dateTime.Minute.ToString()).ToString("X2");
-            string hex9 = Int16.Parse(dateTime.Second.ToString()).ToString("X2");
+            string hexMonth = dateTime.Month.ToString("X2");
+            string hexDay = dateTime.Day.ToString("X2");
+            string hexHour = dateTime.Hour.ToString("X2");
+            string hexMinute = dateTime.Minute.ToString("X2");
+            string hexSecond = dateTime.Second.ToString("X2");
 
-            string timestamp = hex4 + hex5 + hex6 + hex7 + hex8 + hex9;
+            string timestamp = hexYear + hexMonth + hexDay + hexHour + hexMinute + hexSecond;
 
             return timestamp;
         }

@@ -14,14 +14,10 @@ namespace SelnoLor
             string Second = "00";
 
 
-            string YY = utcdate.Year.ToString();
-            string YLen = "";
-
-            // Splits the year at the century: 2024 gives "24", 2005 gives "05".
-            YLen = (Int16.Parse(Year.Substring(2, Year.Length - 2))).ToString("D2");
-            YY = (Int16.Parse(Year.Substring(0, Year.Length - 2))).ToString();
-            string MM = (Int16.Parse(utcdate.Month.ToString())).ToString();
-            string DD = (Int16.Parse(utcdate.Day.ToString())).ToString();
+            // The year within its century: 2024 gives "24", 2005 gives "05".
+            string YY = (Int16.Parse(Year.Substring(2, Year.Length - 2))).ToString("D2");
+            string MM = utcdate.Month.ToString();
+            string DD = utcdate.Day.ToString();
             if (MM.Length == 1)
             {
                 MM = "0" + MM;
@@ -33,7 +29,7 @@ namespace SelnoLor
 
             // Time fields are always "000000", so the stamp marks midnight of the given date, e.g.
             // 2024-03-05 gives "240305000000".
-            string timestamp = YLen + MM + DD + Hour + Minute + Second;
+            string timestamp = YY + MM + DD + Hour + Minute + Second;
 
             return timestamp;
 
@@ -46,22 +42,19 @@ namespace SelnoLor
             string Year = mydate.Year.ToString();
             // Every field is sent as one byte in hex rather than as decimal digits, e.g. 14:30 on
             // 2024-03-05 gives bytes 0E 1E 14 18 03 05.
-            string Hour = (Int16.Parse(mydate.Hour.ToString())).ToString("X2");
-            string Minute =(Int16.Parse(mydate.Minute.ToString())).ToString("X2");
+            string Hour = mydate.Hour.ToString("X2");
+            string Minute = mydate.Minute.ToString("X2");
 
 
 
-            string YY = mydate.Year.ToString();
-            string YLen = "";
-
-            YLen = (Int16.Parse(Year.Substring(2, Year.Length - 2))).ToString("X2");
-            YY = (Int16.Parse(Year.Substring(0, Year.Length - 2))).ToString("X2");
-            string MM = (Int16.Parse(mydate.Month.ToString())).ToString("X2");
-            string DD = (Int16.Parse(mydate.Day.ToString())).ToString("X2");
+            string YY = (Int16.Parse(Year.Substring(2, Year.Length - 2))).ToString("X2");
+            string CC = (Int16.Parse(Year.Substring(0, Year.Length - 2))).ToString("X2");
+            string MM = mydate.Month.ToString("X2");
+            string DD = mydate.Day.ToString("X2");
 
 
             // 20150921 fix NGA provisioning device - previous command cause device to hang. formatted all values to 2 digits hex.
-            string timestamp = Hour + Minute + YY + YLen + MM + DD;
+            string timestamp = Hour + Minute + CC + YY + MM + DD;
             
             _utcdate = Common.getByteArray(timestamp);
             // Returns the sent time as local-format text for display; seconds are not sent to the
@@ -76,24 +69,21 @@ namespace SelnoLor
             string Minute = "00";
             string Second = "00";
 
-            string YY = mydate.Year.ToString();
-            string YLen = "";
-
             // Year, month and day stay decimal here and month and day are padded to two digits;
             // 2024-03-05 gives "240305000000".
-            YLen = Year.Substring(2, Year.Length - 2).ToString();
-            string MM = mydate.Month.ToString().ToString();
+            string YY = Year.Substring(2, Year.Length - 2);
+            string MM = mydate.Month.ToString();
             if (int.Parse(MM) < 10)
             {
                 MM = "0" + MM;
             }
-            string DD = mydate.Day.ToString().ToString();
+            string DD = mydate.Day.ToString();
             if (int.Parse(DD) < 10)
             {
                 DD = "0" + DD;
             }
 
-            string timestamp = YLen + MM + DD + Hour + Minute + Second;
+            string timestamp = YY + MM + DD + Hour + Minute + Second;
 
             return timestamp;
 

@@ -12,24 +12,24 @@ namespace SelnoLor
             XmlDocument doc = new XmlDocument();
             // With no resolver, external entities and DTDs are not fetched while loading.
             doc.XmlResolver = null;
-            XmlNodeList OperateNow;
+            XmlNodeList nodeList;
             int i = 0;
             // Malformed XML throws XmlException to the caller.
             doc.LoadXml(XMLstring);
-            OperateNow = doc.GetElementsByTagName(tagname);
-            int len = OperateNow.Count;
+            nodeList = doc.GetElementsByTagName(tagname);
+            int len = nodeList.Count;
             // The output arrays are resized to the match count, so a result with no matches leaves
             // them empty and the method returns false.
             Array.Resize(ref certlist, len);
             Array.Resize(ref valuelist, len);
-            for (i = 0; i <= OperateNow.Count - 1; i++)
+            for (i = 0; i <= nodeList.Count - 1; i++)
             {
-                OperateNow[i].ChildNodes.Item(0).InnerText.Trim();
+                nodeList[i].ChildNodes.Item(0).InnerText.Trim();
                 // Each matched element must have at least two child nodes, the first a name and
                 // the second a value; fewer children throws NullReferenceException.
-                certlist[i] = OperateNow[i].ChildNodes.Item(0).InnerText.Trim().ToUpper();
+                certlist[i] = nodeList[i].ChildNodes.Item(0).InnerText.Trim().ToUpper();
                 // Both values are upper-cased so later comparisons ignore case.
-                valuelist[i] = OperateNow[i].ChildNodes.Item(1).InnerText.Trim().ToUpper();
+                valuelist[i] = nodeList[i].ChildNodes.Item(1).InnerText.Trim().ToUpper();
             }
 
             if (certlist.Length != 0)
@@ -46,19 +46,19 @@ namespace SelnoLor
         {
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
-            XmlNodeList OperateNow;
+            XmlNodeList nodeList;
             int i = 0;
             doc.LoadXml(XMLstring);
-            OperateNow = doc.GetElementsByTagName(tagname);
-            int len = OperateNow.Count;
+            nodeList = doc.GetElementsByTagName(tagname);
+            int len = nodeList.Count;
             Array.Resize(ref fieldlist, len);
             Array.Resize(ref valuelist, len);
-            for (i = 0; i <= OperateNow.Count - 1; i++)
+            for (i = 0; i <= nodeList.Count - 1; i++)
             {
-                OperateNow[i].ChildNodes.Item(0).InnerText.Trim();
-                fieldlist[i] = OperateNow[i].ChildNodes.Item(0).InnerText.Trim();
+                nodeList[i].ChildNodes.Item(0).InnerText.Trim();
+                fieldlist[i] = nodeList[i].ChildNodes.Item(0).InnerText.Trim();
                 // Same layout as ParseXMLStringToByte, but the original case is kept.
-                valuelist[i] = OperateNow[i].ChildNodes.Item(1).InnerText.Trim();
+                valuelist[i] = nodeList[i].ChildNodes.Item(1).InnerText.Trim();
             }
             if (fieldlist.Length != 0)
             {
@@ -76,12 +76,11 @@ namespace SelnoLor
             doc.XmlResolver = null;
             doc.LoadXml(XMLstring);
 
-            XmlNodeList ExternalID = doc.GetElementsByTagName(tagname);
-            int len = ExternalID.Count;
+            XmlNodeList elemList = doc.GetElementsByTagName(tagname);
+            int len = elemList.Count;
             // Only valuelist is filled; fieldlist is left untouched.
             Array.Resize(ref valuelist, len);
 
-            XmlNodeList elemList = doc.GetElementsByTagName(tagname);
             for (int i = 0; i < elemList.Count; i++)
             {
                 // InnerXml keeps any child markup, not just text.
