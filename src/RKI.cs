@@ -1,10 +1,7 @@
 using System;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using IDTechSDK;
-using RKIUtility;
-using System.Security.Cryptography.X509Certificates;
 
 namespace SelnoLor
 {
@@ -129,7 +126,6 @@ namespace SelnoLor
         {
             string strCommand = "";
             byte[] output = new byte[1];
-            byte[] command = new byte[1];
             byte[] data = new byte[1];
             int timeout = 15000;
             RKIUtility.RKI rki = new RKIUtility.RKI();
@@ -179,7 +175,6 @@ namespace SelnoLor
                 bool success = rki.cmdStringKeyRequest(nonce_rkms, ref strCommand);
                 data = Common.getByteArray(strCommand);
                 Return = IDTechComm.sendCommand(data, ref output, true, 10000);
-                string strresponse = Common.getHexStringFromBytes(output);
                 if (Return != RETURN_CODE.DEVICE_SUCCESS) responselog = "Key request failed.   \r\n";
                 responselog += "Error: 0x" + string.Format("{0:X}", (ushort)Return) + ": " + errorCode.getErrorString(Return) + "\r\n";
                 // Same reply convention as RKI_SendCertificates. A failed reply replaces
@@ -236,7 +231,6 @@ namespace SelnoLor
         public static RETURN_CODE RKI_KeyRequestTEST(string nonce_rkms, ref byte[] maxkey, ref byte[] sign1, ref byte[] nonce_device, ref string strCommand, ref string responselog)
         {
             byte[] output = new byte[1];
-            byte[] command = new byte[1];
             byte[] data = new byte[1];
             int timeout = 15000;
             RKIUtility.RKI rki = new RKIUtility.RKI();
@@ -401,7 +395,6 @@ namespace SelnoLor
         public static RETURN_CODE RKI_KeyVerification(string rkmsNonce, ref string pedkKV, ref string pedkKA, ref string pedknonce, ref string responselog, ref string outputlog)
         {
             byte[] output = new byte[1];
-            byte[] command = new byte[1];
             byte[] data = new byte[1];
             int timeout = 30000;
             bool success = false;
@@ -594,7 +587,6 @@ namespace SelnoLor
             byte[] rkmsCEK = Common.getByteArray(strRKMSCEK);
             byte[] rkmsCSK = Common.getByteArray(strRKMSCSK);
 
-            byte[] output = new byte[1];
             byte[] command = new byte[1];
             // Both certificates must decode to at least 10 bytes. Otherwise no command string is
             // produced and strCommand stays empty.
@@ -657,9 +649,6 @@ namespace SelnoLor
                 return RETURN_CODE.INVALID_OPERATING_MODE;
             }
 
-            byte[] output = new byte[1];
-            byte[] command = new byte[1];
-
             strCommand = "";
             if (deviceProtocol == "IDG")
             {
@@ -697,8 +686,6 @@ namespace SelnoLor
             {
                 return RETURN_CODE.INVALID_OPERATING_MODE;
             }
-            byte[] output = new byte[1];
-            byte[] command = new byte[1];
             bool success = false;
             byte[] tmpData = new byte[1];
             // Whatever rkmsSC the caller passes is replaced by the hex of this single byte before
@@ -783,10 +770,7 @@ namespace SelnoLor
         /// <returns></returns>
         public static RETURN_CODE Parse_KeyRequest(string deviceProtocol, string strCommandData, ref string KN, ref string strRSA, ref string deviceNonce, ref string responselog)
         {
-            string strCommand = "";
             byte[] output = new byte[1];
-            byte[] command = new byte[1];
-            byte[] data = new byte[1];
             responselog = "";
 
             if ((deviceProtocol == "IDG") || (deviceProtocol == "NGA"))
@@ -798,7 +782,6 @@ namespace SelnoLor
                 return RETURN_CODE.INVALID_OPERATING_MODE;
             }
 
-            RKIUtility.RKI rki = new RKIUtility.RKI();
             responselog = "";
             RETURN_CODE Return;
             byte[] tmpMaxkey = new byte[1];
@@ -832,7 +815,7 @@ namespace SelnoLor
                 }
                 // KN keeps the case produced by getHexStringFromBytes, while the nonce and the
                 // signature are upper-cased.
-                KN = Common.getHexStringFromBytes(tmpMaxkey).ToString();
+                KN = Common.getHexStringFromBytes(tmpMaxkey);
                 deviceNonce = Common.getHexStringFromBytes(tmpNonceDevice).ToUpper();
                 strRSA = Common.getHexStringFromBytes(tmpSign).ToUpper();
                 return RETURN_CODE.DEVICE_SUCCESS;
@@ -858,7 +841,7 @@ namespace SelnoLor
                 Array.Copy(output, 8, tmpMaxkey, 0, tmpMaxkey.Length);
                 Array.Copy(output, 10 + tmpMaxkey.Length, tmpNonceDevice, 0, tmpNonceDevice.Length);
                 Array.Copy(output, 12 + tmpMaxkey.Length + tmpNonceDevice.Length, tmpSign, 0, tmpSign.Length);
-                KN = Common.getHexStringFromBytes(tmpMaxkey).ToString();
+                KN = Common.getHexStringFromBytes(tmpMaxkey);
                 deviceNonce = Common.getHexStringFromBytes(tmpNonceDevice).ToUpper();
                 strRSA = Common.getHexStringFromBytes(tmpSign).ToUpper();
                 return Return;
@@ -881,10 +864,7 @@ namespace SelnoLor
                 return RETURN_CODE.INVALID_OPERATING_MODE;
             }
 
-            string strCommand = "";
             byte[] output = new byte[1];
-            byte[] command = new byte[1];
-            byte[] data = new byte[1];
             bool success = false;
             string outputstring = "";
             byte[] PKCS7key = null;

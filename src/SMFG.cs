@@ -1,12 +1,9 @@
 using System;
-using System.Linq;
 using System.Text;
 
 using IDTechSDK;
 using RKIUtility;
 using SelnoLor.PKIService;
-using System.Web.Services;
-using System.Xml.Serialization;
 
 namespace SelnoLor
 {
@@ -32,9 +29,6 @@ namespace SelnoLor
             // VP3300 uses the Vivo command 92-00 in the else branch.
             if (protocol != DEVICE_PROTOCOL_Types.VP3300_USB_HID)
             {
-                rt = RETURN_CODE.RETURN_CODE_INVALID_PROTOCOL;
-                byte[] bSend3 = new byte[1];
-                byte[] PassthroughResponse = new byte[1];
                 byte[] bSend2 = new byte[1];
 
                 RKIUtility.RKI rki = new RKIUtility.RKI();
@@ -858,7 +852,6 @@ namespace SelnoLor
             {
 
                 RKIUtility.RKI rki = new RKIUtility.RKI();
-                string _data = "3072020101316D30";
 
                 rt = GetDeviceNonce(serialnum, ref _GetDeviceNonceResponseData);
                 if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
@@ -1220,15 +1213,7 @@ namespace SelnoLor
             }
             else if (protocol == DEVICE_PROTOCOL_Types.DYNAMAX_USB_HID)
             {
-                RKIUtility.RKI rki = new RKIUtility.RKI();
-
-
-                // cData, rki and rb are not used; the frame is the fixed string below.
-                string[] cData = { "0F" };
-
-
                 string strData = "76463401000F";
-                bool rb = false;
 
 
 
@@ -1275,14 +1260,7 @@ namespace SelnoLor
             }
             else if (protocol == DEVICE_PROTOCOL_Types.DYNAMAX_USB_HID)
             {
-                RKIUtility.RKI rki = new RKIUtility.RKI();
-
-
-                string[] cData = { "0D" };
-
-
                 string strData = "76463401000D";
-                bool rb = false;
 
 
 
@@ -1402,7 +1380,7 @@ namespace SelnoLor
             {
                 // Any exception from the web call, including network faults, becomes DO_FAILED
                 // with its message in response, and _signdata is left unchanged.
-                response = "Error: " + ex.Message.ToString();
+                response = "Error: " + ex.Message;
                 rt = RETURN_CODE.RETURN_CODE_DO_FAILED;
             }
             return rt;

@@ -1,7 +1,4 @@
 using System;
-using System.Linq;
-using System.Xml.Serialization;
-using System.Security.Cryptography.X509Certificates;
 using SelnoLor.PKIService;
 using IDTechSDK;
 using RKIUtility;
@@ -436,7 +433,7 @@ namespace SelnoLor
             {
                 // On exception response holds "Error: " and the message; callers check the
                 // returned code before they take it as a signature.
-                response = "Error: " + ex.Message.ToString();
+                response = "Error: " + ex.Message;
                 rt = RETURN_CODE.RETURN_CODE_FAIL_DEVICE_NO_RESPONSE;
             }
 

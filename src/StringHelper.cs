@@ -24,7 +24,6 @@ namespace SelnoLor
             string[] ArrayString = hexstring.Split(new char[] { ',' });
             string b = "";
             StringBuilder sb = new StringBuilder();
-            int x = 0;
 
             foreach (string s in ArrayString)
             {
@@ -34,14 +33,13 @@ namespace SelnoLor
                     sb.Append(value.ToString("x2") + ",");
                     
                 }
-                x++;
 
             }
 
             b = sb.ToString();
             // Removes the trailing comma; empty input gives an empty string.
             if (b.Length > 0)
-                b = b.Substring(0, b.ToString().Length - 1);
+                b = b.Substring(0, b.Length - 1);
             return b;
         }
 
@@ -106,11 +104,10 @@ namespace SelnoLor
             try
             {
                 string Temp = "";
-                int ArrayByteCount = Enumerable.Count(arrayByte);
 
                 for (int i = 0; i < Enumerable.Count(arrayByte); i++)
                 {
-                    Temp = int.Parse(arrayByte[i].ToString()).ToString("x2");
+                    Temp = arrayByte[i].ToString("x2");
                     HexString = HexString + Temp;
                 }
                 return true;
@@ -138,10 +135,9 @@ namespace SelnoLor
 
             try
             {
-                int Sizeoflen = Enumerable.Count(arrayByte);
                 for (int index = 0; index < Enumerable.Count(arrayByte); index++)
                 {
-                    int byteToHex = int.Parse(arrayByte[index].ToString());
+                    int byteToHex = arrayByte[index];
                     arrayHex[index] += byteToHex.ToString("x2");
                 }
                 return true;
@@ -150,7 +146,6 @@ namespace SelnoLor
             {
                 return false;
             }
-            return false;
         }
 
         /// <summary>
@@ -192,7 +187,6 @@ namespace SelnoLor
         /// </summary>
         public bool StringToArray(string hexString, ref string[] arrayString)
         {
-            int hexsize = 0;
             string tempHex = "";
             bool boolReturn = false;
 
@@ -217,8 +211,6 @@ namespace SelnoLor
             Array.Resize(ref arrayString, numberBytes);
             char[] sep = hexString.ToCharArray();
 
-            int indexofseparator = Enumerable.Count(sep);
-
             string subString, separator1, separator2;
             int inc = 0;
             for (int x = 0; x < numberBytes; x++)
@@ -233,7 +225,7 @@ namespace SelnoLor
                     break;
                 }
                 subString = new string(new char[] { sep[inc], sep[inc + 1] });
-                arrayString[x] = subString.ToString();
+                arrayString[x] = subString;
                 inc += 2;
             }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Media;
 using System.Linq;
 using IDTechSDK;
 
@@ -28,7 +27,6 @@ namespace SelnoLor
         public static RETURN_CODE DeviceReset(byte[] _devicenonce)
         {
             byte[] response = null;
-            byte[] inf = null;
             int timeout = 15000;
             RETURN_CODE rt;
 
@@ -71,8 +69,6 @@ namespace SelnoLor
         {
             byte[] response = null;
             byte[] inf = new byte[1];
-            byte[] certCSR = new byte[1];
-            byte[] _equcsr = new byte[1];
             byte[] cert;
             int timeout = 30000;
             RETURN_CODE rt;
@@ -125,8 +121,6 @@ namespace SelnoLor
         public static RETURN_CODE LoadCertificate(byte[] cert)
         {
             byte[] response = null;
-            byte[] inf = new byte[1];
-            byte[] _equcsr = new byte[1];
             int timeout = 3000;
             RETURN_CODE rt;
 
@@ -196,7 +190,6 @@ namespace SelnoLor
         public static RETURN_CODE ActivateLock()
         {
             byte[] response = new byte[1];
-            byte[] inf = new byte[1];
             byte[] _equcsr = new byte[1];
             int timeout = 15000;
             RETURN_CODE rt;
@@ -218,8 +211,6 @@ namespace SelnoLor
         public static RETURN_CODE StartSecureTask(ref string strResponse)
         {
             byte[] response = new byte[1];
-            byte[] inf = new byte[1];
-            byte[] _equcsr = new byte[1];
             RETURN_CODE rt;
 
             DEVICE_PROTOCOL_Types protocoltype = IDT_Device.getProtocolType();
@@ -249,8 +240,6 @@ namespace SelnoLor
         public static RETURN_CODE EndSecureTask(ref string strResponse)
         {
             byte[] response = new byte[1];
-            byte[] inf = new byte[1];
-            byte[] _equcsr = new byte[1];
             RETURN_CODE rt;
 
             DEVICE_PROTOCOL_Types protocoltype = IDT_Device.getProtocolType();
@@ -389,11 +378,9 @@ namespace SelnoLor
 
         private static RETURN_CODE GetCSR(ref byte[] signCSR, ref string strResponse)
         {
-            bool csr = false;
             RETURN_CODE rt;
             try
             {
-                byte[] lenRespBuffer = new byte[1];
                 byte[] response = new byte[1];
                 byte[] equcsr = new byte[1];
                 RKIUtility.RKI rki = new RKIUtility.RKI();
@@ -440,12 +427,11 @@ namespace SelnoLor
                     }
                     else
                     {
-                        csr = true;
                         strResponse = "Device CSR was generated successfully.\r\n" ;
                     }
                 }
             }
-            catch (Exception ex2)
+            catch (Exception)
             {
                 rt = RETURN_CODE.FAIL_ERR;
             }

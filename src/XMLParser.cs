@@ -1,7 +1,5 @@
 using System;
-using System.Media;
 using System.Xml;
-using IDTechSDK;
 
 namespace SelnoLor
 {
@@ -24,7 +22,6 @@ namespace SelnoLor
             Array.Resize(ref valuelist, len);
             for (i = 0; i <= nodeList.Count - 1; i++)
             {
-                nodeList[i].ChildNodes.Item(0).InnerText.Trim();
                 // Each matched element must have at least two child nodes, the first a name and
                 // the second a value; fewer children throws NullReferenceException.
                 certlist[i] = nodeList[i].ChildNodes.Item(0).InnerText.Trim().ToUpper();
@@ -55,7 +52,6 @@ namespace SelnoLor
             Array.Resize(ref valuelist, len);
             for (i = 0; i <= nodeList.Count - 1; i++)
             {
-                nodeList[i].ChildNodes.Item(0).InnerText.Trim();
                 fieldlist[i] = nodeList[i].ChildNodes.Item(0).InnerText.Trim();
                 // Same layout as ParseXMLStringToByte, but the original case is kept.
                 valuelist[i] = nodeList[i].ChildNodes.Item(1).InnerText.Trim();
