@@ -112,7 +112,7 @@ namespace SelnoLor
             {
                 int timeout = 30000;
                 // Only this IDG path writes the device reply into response.
-                Return = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("92")[0], Common.getByteArray("01")[0], command, ref response, timeout, false);
+                Return = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x92, 0x01, command, ref response, timeout, false);
             }
             return Return;
         }
@@ -137,7 +137,7 @@ namespace SelnoLor
             {
                 timeout = 30000;
                 data = Common.getByteArray(nonce_rkms);
-                Return = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("92")[0], Common.getByteArray("02")[0], data, ref output, timeout, false);
+                Return = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x92, 0x02, data, ref output, timeout, false);
                 strCommand = Common.getHexStringFromBytes(output).ToUpper();
                 responselog = "Key Request Device returned:   \r\n";
                 responselog += strCommand + "\r\n";
@@ -242,7 +242,7 @@ namespace SelnoLor
             {
                 timeout = 30000;
                 data = Common.getByteArray(nonce_rkms);
-                Return = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("92")[0], Common.getByteArray("02")[0], data, ref output, timeout, false);
+                Return = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x92, 0x02, data, ref output, timeout, false);
                 strCommand = Common.getHexStringFromBytes(output).ToUpper();
                 responselog = "Key Request Device returned:   \r\n";
                 responselog += strCommand + "\r\n";
@@ -345,7 +345,7 @@ namespace SelnoLor
                     command = Common.getByteArray(commandstring);
                     // Subcommand 03 of command group 92. The key request uses 02, the key
                     // verification 04, and the certificate send 01.
-                    res = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("92")[0], Common.getByteArray("03")[0], command, ref output, timeout, false);
+                    res = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x92, 0x03, command, ref output, timeout, false);
                     if (res == RETURN_CODE.DEVICE_SUCCESS)
                     {
                         responselog = "Set Key command was successful. \r\n";
@@ -417,7 +417,7 @@ namespace SelnoLor
                     return RETURN_CODE.XML_PARSER_ERROR;
                 }
                 data = Common.getByteArray(strCommand);
-                res = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("92")[0], Common.getByteArray("04")[0], data, ref output, timeout, false);
+                res = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x92, 0x04, data, ref output, timeout, false);
                 outputstring = Common.getHexStringFromBytes(output).ToUpper();
                 responselog = "Key Verification Device returned:   \r\n";
                 responselog += outputstring + "\r\n";

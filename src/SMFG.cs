@@ -60,9 +60,8 @@ namespace SelnoLor
             else
             {
 
-                // The command and subcommand come from hex strings, and only the first byte of
-                // each parsed array is used. No data is sent.
-                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("92")[0], Common.getByteArray("00")[0], data, ref certCSK, timeout, false);
+                // No data is sent.
+                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x92, 0x00, data, ref certCSK, timeout, false);
 
             }
 
@@ -118,7 +117,7 @@ namespace SelnoLor
 
                 szCmdString = Common.getByteArray(retString);
 
-                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("91")[0], Common.getByteArray("04")[0], szCmdString, ref _responsesData, timeout, false);
+                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x91, 0x04, szCmdString, ref _responsesData, timeout, false);
 
                 if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
@@ -181,7 +180,7 @@ namespace SelnoLor
 
                 szCmdString = Common.getByteArray(retString);
 
-                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("91")[0], Common.getByteArray("05")[0], szCmdString, ref _responsesData, timeout, false);
+                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x91, 0x05, szCmdString, ref _responsesData, timeout, false);
 
                 if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
@@ -232,7 +231,7 @@ namespace SelnoLor
             {
 
                 // responsedata is a one-byte placeholder sent as the command data.
-                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("91")[0], Common.getByteArray("08")[0], responsedata, ref devicenonce, timeout, false);
+                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x91, 0x08, responsedata, ref devicenonce, timeout, false);
 
             }
 

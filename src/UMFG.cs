@@ -17,7 +17,7 @@ namespace SelnoLor
             {
                 return RETURN_CODE.NOT_SUPPORT_ERR;
             }
-            rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("91")[0], Common.getByteArray("00")[0], data, ref response, timeout, false);
+            rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x91, 0x00, data, ref response, timeout, false);
             return rt;
         }
 
@@ -40,7 +40,7 @@ namespace SelnoLor
             //VivoPay device
             else if (protocoltype == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_P2)
             {
-                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("90")[0], Common.getByteArray("00")[0], _devicenonce, ref response, timeout, false);
+                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x90, 0x00, _devicenonce, ref response, timeout, false);
             }
 
             return rt;
@@ -60,7 +60,7 @@ namespace SelnoLor
                 return RETURN_CODE.NOT_SUPPORT_ERR;
             }
             rtcdate = Utility.getUTCDate(ref inf);
-            rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("90")[0], Common.getByteArray("01")[0], inf, ref response, timeout, false);
+            rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x90, 0x01, inf, ref response, timeout, false);
 
             return rt;
         }
@@ -76,7 +76,7 @@ namespace SelnoLor
             DEVICE_PROTOCOL_Types protocoltype = IDT_Device.getProtocolType();
             if (protocoltype == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_P2)
             {
-                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("90")[0], Common.getByteArray("02")[0], inf, ref response, timeout, false);
+                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x90, 0x02, inf, ref response, timeout, false);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     // A reply starting 0x06 with the ten bytes up to the CSK length is the success
@@ -131,7 +131,7 @@ namespace SelnoLor
             }
             else
             {
-                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("90")[0], Common.getByteArray("03")[0], cert, ref response, timeout, false);
+                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x90, 0x03, cert, ref response, timeout, false);
             }
 
             return rt;
@@ -181,7 +181,7 @@ namespace SelnoLor
             }
             else if (protocoltype == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_P2)
             {
-                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("90")[0], Common.getByteArray("04")[0], inf, ref response, timeout, false);
+                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x90, 0x04, inf, ref response, timeout, false);
             }
 
             return rt;
@@ -199,7 +199,7 @@ namespace SelnoLor
             {
                 // P2 lock activation gets 30 s instead of the 15 s default.
                 timeout = 30000;
-                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("90")[0], Common.getByteArray("05")[0], _equcsr, ref response, timeout, false);
+                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x90, 0x05, _equcsr, ref response, timeout, false);
             }
             else
             {
@@ -297,7 +297,7 @@ namespace SelnoLor
                     inf = Common.getByteArray(strHexSerial);
                     // On P2 the serial is sent as its ASCII bytes, with no length prefix, as
                     // command 0x90 0x10.
-                    rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("90")[0], Common.getByteArray("10")[0], inf, ref response, timeout, false);
+                    rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x90, 0x10, inf, ref response, timeout, false);
                 }
             }
             return rt;
