@@ -141,7 +141,7 @@ namespace SelnoLor
         {
             byte[] response = null;
             byte[] inf = new byte[1];
-            byte[] _equcsr = new byte[1];
+            byte[] cmdBytes = new byte[1];
             int timeout = 3000;
             RETURN_CODE rt;
             // The caller's timeout is used only when it is positive and longer than the 3000 ms
@@ -158,8 +158,8 @@ namespace SelnoLor
                 string cmd = "";
                 string[] args = new string[0];
                 retVal = rki.createCommandString(args, "0x76", "0xF6", ref cmd);
-                _equcsr = Common.getByteArray(cmd);
-                rt = IDTechComm.sendCommand(_equcsr, ref inf, true, timeout);
+                cmdBytes = Common.getByteArray(cmd);
+                rt = IDTechComm.sendCommand(cmdBytes, ref inf, true, timeout);
                 if (rt != RETURN_CODE.NO_ERROR)
                 {
                     return rt;
@@ -190,7 +190,7 @@ namespace SelnoLor
         public static RETURN_CODE ActivateLock()
         {
             byte[] response = new byte[1];
-            byte[] _equcsr = new byte[1];
+            byte[] data = new byte[1];
             int timeout = 15000;
             RETURN_CODE rt;
 
@@ -199,7 +199,7 @@ namespace SelnoLor
             {
                 // P2 lock activation gets 30 s instead of the 15 s default.
                 timeout = 30000;
-                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x90, 0x05, _equcsr, ref response, timeout, false);
+                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x90, 0x05, data, ref response, timeout, false);
             }
             else
             {
@@ -382,7 +382,7 @@ namespace SelnoLor
             try
             {
                 byte[] response = new byte[1];
-                byte[] equcsr = new byte[1];
+                byte[] cmdBytes = new byte[1];
                 RKIUtility.RKI rki = new RKIUtility.RKI();
                 string cmd = "";
                 // Fixed request body sent as the argument of command 0x76 0xF4.
@@ -390,8 +390,8 @@ namespace SelnoLor
                 string[] args = new string[1];
                 args[0] = tmp;
                 bool retval = rki.createCommandString(args, "0x76", "0xF4", ref cmd);
-                equcsr = Common.getByteArray(cmd);
-                rt = IDTechComm.sendCommand(equcsr, ref response, true, 10000);
+                cmdBytes = Common.getByteArray(cmd);
+                rt = IDTechComm.sendCommand(cmdBytes, ref response, true, 10000);
                 cmd = Common.getHexStringFromBytes(response);
                 // When the send fails, a NAK reply may still supply a more specific status code
                 // than the transport error.
